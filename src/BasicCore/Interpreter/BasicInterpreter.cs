@@ -1,0 +1,8 @@
+using BraraLor.Core.Lexing;
+
+namespace BraraLor.Core.Interpreter;
+
+public sealed class BasicRuntimeException(string message, int? sourceLine = null) : Exception(message)
+{
+    public int SourceLine { get; } = sourceLine ?? 0;
+}

@@ -1,0 +1,3 @@
+namespace BraraLor.Core.Syntax;
+
+public sealed record ClsStatement(int SourceLine) : BasicStatement(SourceLine);

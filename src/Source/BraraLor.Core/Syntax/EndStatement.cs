@@ -1,0 +1,3 @@
+namespace BraraLor.Core.Syntax;
+
+public sealed record EndStatement(int SourceLine) : BasicStatement(SourceLine);

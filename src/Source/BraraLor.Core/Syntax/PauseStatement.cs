@@ -1,0 +1,3 @@
+namespace BraraLor.Core.Syntax;
+
+public sealed record PauseStatement(BasicExpression Duration, int SourceLine) : BasicStatement(SourceLine);

@@ -1,0 +1,11 @@
+namespace BraraLor.Core.Interpreter;
+
+public enum BasicExecutionState
+{
+    Ready,
+    Running,
+    Paused,
+    Stopped,
+    Completed,
+    Faulted,
+}

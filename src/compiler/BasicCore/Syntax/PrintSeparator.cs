@@ -1,0 +1,8 @@
+namespace BraraLor.Core.Syntax;
+
+public enum PrintSeparator
+{
+    None,
+    Semicolon,
+    Comma,
+}

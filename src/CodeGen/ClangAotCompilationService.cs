@@ -1,9 +1,3 @@
-using BraraLor.Core.Emulation;
-using BraraLor.Core.Formatting;
-using BraraLor.Core.Lexer;
-using BraraLor.Core.Models;
-using BraraLor.Core.Parser;
-
 namespace BraraLor.Core.CodeGen;
 
 public sealed record ClangCompilationResult(

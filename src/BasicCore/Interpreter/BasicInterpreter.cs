@@ -2,7 +2,7 @@ using BraraLor.Core.Lexing;
 
 namespace BraraLor.Core.Interpreter;
 
-public sealed class BasicRuntimeException(string message, int? sourceLine = null) : Exception(message)
+public sealed class BasicRuntimeException(string message, int? sourceLine = null, Exception? innerException = null) : Exception(message, innerException)
 {
     public int SourceLine { get; } = sourceLine ?? 0;
 }

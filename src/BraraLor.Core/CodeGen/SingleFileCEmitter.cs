@@ -44,6 +44,7 @@ public sealed partial class SingleFileCEmitter
         Line("#include <math.h>");
         Line("#include <time.h>");
         Line("#include <stdint.h>");
+        Line("#include <ctype.h>");
         Line("#ifdef _MSC_VER");
         Line("#define __basic_scanf scanf_s");
         Line("#define __basic_fscanf fscanf_s");
@@ -151,6 +152,7 @@ public sealed partial class SingleFileCEmitter
         Line("static char *__str(double n) { char *p = __buffer(); snprintf(p, 1024, \"%.15g\", n); return p; }");
         Line("static double __val(const char *s) { char *end = NULL; double v = strtod(s ? s : \"\", &end); return end == (s ? s : \"\") ? 0.0 : v; }");
         Line("static int __asc(const char *s) { return s && *s ? (unsigned char)*s : 0; }");
+        Line("static int __compare(const char *a, const char *b) { int x, y; do { x = toupper((unsigned char)*a++); y = toupper((unsigned char)*b++); } while (x && x == y); return x - y; }");
         Line("static double __timer(void) { return (double)(clock() - __basic_start) / (double)CLOCKS_PER_SEC; }");
         Line("static double __rnd(void) { return (double)rand() / ((double)RAND_MAX + 1.0); }");
         Line("static int __index(double value, size_t maximum) { long long i = (long long)value; if (i < 0 || (size_t)i > maximum) { fprintf(stderr, \"BASIC array index out of bounds: %lld\\n\", i); exit(2); } return (int)i; }");
@@ -165,7 +167,7 @@ public sealed partial class SingleFileCEmitter
         Line("static void __print_n(FILE *f, double n) { char b[64]; snprintf(b, sizeof b, \"%.15g\", n); __print_s(f, b); }");
         Line("static void __print_comma(FILE *f) { int count = 14 - (__print_column % 14); while (count-- > 0) { fputc(' ', f); ++__print_column; } }");
         Line("static void __print_end(FILE *f, int newline) { if (newline) { fputc('\\n', f); __print_column = 0; } fflush(f); }");
-        Line("static int __eof(int channel) { int c = __channel(channel); return !__file[c] || feof(__file[c]) ? -1 : 0; }");
+        Line("static int __eof(int channel) { int c = __channel(channel), ch; if (!__file[c] || (ch = fgetc(__file[c])) == EOF) return -1; ungetc(ch, __file[c]); return 0; }");
         if (!_program.UsesGraphics) Line("static int __point(int x, int y) { (void)x; (void)y; return 0; }");
         Line();
     }
@@ -504,11 +506,17 @@ public sealed partial class SingleFileCEmitter
             "MOD" => $"fmod((double)({left}), (double)({right}))",
             "AND" => $"((long long)({left}) & (long long)({right}))",
             "OR" => $"((long long)({left}) | (long long)({right}))",
-            "<>" => $"(({left}) != ({right}))",
+            "=" or "<>" or "<" or ">" or "<=" or ">=" => Comparison(binary, operation == "=" ? "==" : operation == "<>" ? "!=" : operation),
             "^" => $"rb_math_power((double)({left}), (double)({right}))",
             _ => $"(({left}) {operation} ({right}))",
         };
     }
+
+    // Comparisons give -1 for true like the interpreter; strings compare ignoring case.
+    private string Comparison(BinaryExpression binary, string operation)
+        => IsStringExpression(binary.Left) && IsStringExpression(binary.Right)
+            ? $"(__compare({Expression(binary.Left)}, {Expression(binary.Right)}) {operation} 0 ? -1.0 : 0.0)"
+            : $"(({Expression(binary.Left)}) {operation} ({Expression(binary.Right)}) ? -1.0 : 0.0)";
 
     private string Call(CallExpression call)
     {
@@ -788,6 +796,46 @@ public sealed partial class SingleFileCEmitter
             foreach (var statement in line.Statements) CollectStatement(statement);
     }
 
+    private void CollectStatement(BasicStatement statement)
+    {
+        switch (statement)
+        {
+            case AssignmentStatement assignment:
+                if (assignment.Indices.Count == 0) _variables.Add(assignment.Name);
+                else _arrays.TryAdd(assignment.Name, new BasicArrayInfo(IsString(assignment.Name), assignment.Indices.Count));
+                CollectExpressions([.. assignment.Indices, assignment.Value]); break;
+            case DimStatement dim:
+                _arrays[dim.Name] = new BasicArrayInfo(IsString(dim.Name), dim.Dimensions.Count); CollectExpressions(dim.Dimensions); break;
+            case PrintStatement print:
+                _usesFileIo |= print.Channel is not null; CollectExpressions(print.Items.Select(static item => item.Expression)); break;
+            case PrintAtStatement printAt: CollectExpressions([printAt.Row, printAt.Column, printAt.Value]); break;
+            case IfStatement conditional:
+                CollectExpression(conditional.Condition); CollectStatement(conditional.Then);
+                if (conditional.Else is not null) CollectStatement(conditional.Else);
+                break;
+            case GosubStatement gosub: CollectExpression(gosub.Target); break;
+            case ForStatement loop: _variables.Add(loop.Name); CollectExpressions([loop.Start, loop.End, loop.Step]); break;
+            case WhileStatement loop: CollectExpression(loop.Condition); break;
+            case ReadStatement read: _usesDataRead = true; _variables.UnionWith(read.Names); break;
+            case RestoreStatement: _usesDataRead = true; break;
+            case InputStatement input: _usesFileIo |= input.Channel is not null; _variables.UnionWith(input.Names); break;
+            case OpenStatement open: _usesFileIo = true; CollectExpressions([open.Channel, open.FileName, open.Mode]); break;
+            case CloseStatement close: _usesFileIo = true; CollectExpression(close.Channel); break;
+            case PauseStatement pause: CollectExpression(pause.Duration); break;
+            case InkStatement ink: CollectExpression(ink.Color); break;
+            case PaperStatement paper: CollectExpression(paper.Color); break;
+            case ColorStatement color: CollectExpressions([color.Foreground, color.Background]); break;
+            case LocateStatement locate: CollectExpressions([locate.Row, locate.Column]); break;
+            case ScreenStatement screen: CollectExpression(screen.Mode); break;
+            case PaletteStatement palette: CollectExpressions([palette.Index, palette.Red, palette.Green, palette.Blue]); break;
+            case PsetStatement pset: CollectExpressions([pset.X, pset.Y, pset.Color]); break;
+            case LineStatement line: CollectExpressions([line.X1, line.Y1, line.X2, line.Y2, line.Color]); break;
+            case DrawStatement draw: CollectExpressions([draw.Dx, draw.Dy]); break;
+            case BoxStatement box: CollectExpressions([box.X1, box.Y1, box.X2, box.Y2, box.Color, box.Fill]); break;
+            case CircleStatement circle: CollectExpressions([circle.X, circle.Y, circle.Radius, circle.Color, circle.Fill]); break;
+        }
+    }
+
     private void CollectExpression(BasicExpression expression)
     {
         switch (expression)
@@ -879,7 +927,11 @@ public sealed partial class SingleFileCEmitter
 
     private static string ArrayName(string name) => CName(name) + "_arr";
     private static bool IsString(string name) => name.EndsWith('$');
-    private static string CNumber(double value) => value.ToString("R", CultureInfo.InvariantCulture);
+    private static string CNumber(double value)
+    {
+        string text = value.ToString("R", CultureInfo.InvariantCulture);
+        return text.Contains('.') || text.Contains('E') ? text : text + ".0";
+    }
 
     private static string CString(string value)
     {

@@ -46,7 +46,7 @@ public sealed class BasicInterpreter : IAsyncDisposable
     public event Action<BasicExecutionState>? OnStateChanged;
 
     public VirtualScreen8Bit Screen { get; }
-    public BasicExecutionState State { get; private set; } = BasicExecutionState.Idle;
+    public BasicExecutionState State { get; private set; } = BasicExecutionState.Ready;
     public int CurrentSourceLine => _programCounter < _instructions.Count ? _instructions[_programCounter].SourceLine : -1;
     public IReadOnlyDictionary<string, BasicValue> Variables => new ReadOnlyDictionary<string, BasicValue>(new Dictionary<string, BasicValue>(_variables, StringComparer.OrdinalIgnoreCase));
     public int DataPointer => _dataPointer;
@@ -92,7 +92,7 @@ public sealed class BasicInterpreter : IAsyncDisposable
             if (State is BasicExecutionState.Stopped or BasicExecutionState.Completed or BasicExecutionState.Faulted)
                 return;
             if (State == BasicExecutionState.Paused)
-                _suppressedBreakpointLine = CurrentSourceLine;
+                _suppressedBreakpointLine = _programCounter < _instructions.Count ? _instructions[_programCounter].LineNumber : -1;
             _runCancellation?.Dispose();
             _runCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             SetState(BasicExecutionState.Running);
@@ -236,7 +236,7 @@ public sealed class BasicInterpreter : IAsyncDisposable
             case WendStatement:
                 ExecuteWend(statement);
                 break;
-            case DataStatement:
+            case DataStatement or NoOpStatement:
                 break;
             case ReadStatement read:
                 foreach (var name in read.Names)

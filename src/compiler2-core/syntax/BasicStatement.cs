@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BraraLor.Core.Lexing;
-using LanguageCore;
 
 namespace BraraLor.Core.Syntax;
 

@@ -4,9 +4,9 @@ using BraraLor.Core.Lexing;
 using BraraLor.Core.Parsing;
 using BraraLor.Core.Syntax;
 
-if (args.Length < 2 || args[0] is not ("run" or "c"))
+if (args.Length < 2 || args[0] is not ("run" or "c" or "build") || (args[0] == "build" && args.Length < 3))
 {
-    Console.Error.WriteLine("usage: run FILE | c FILE");
+    Console.Error.WriteLine("usage: run FILE | c FILE | build FILE OUT");
     return 64;
 }
 
@@ -17,6 +17,12 @@ try
     {
         Console.Write(new SingleFileCEmitter().Emit(program));
         return 0;
+    }
+    if (args[0] == "build")
+    {
+        var result = await new ClangAotCompilationService().CompileAsync(program, args[2]);
+        Console.Error.Write(result.StandardError);
+        return result.Succeeded ? 0 : 1;
     }
 
     await using var interpreter = new BasicInterpreter(program);

@@ -597,7 +597,7 @@ public sealed class BasicInterpreter : IAsyncDisposable
             "MID$" => MidString(S(0), N(1), args.Length > 2 ? N(2) : S(0).Length),
             "CHR$" => BasicValue.FromString(char.ConvertFromUtf32(Clamp(N(0), 0, 255))),
             "ASC" => BasicValue.FromNumber(S(0).Length == 0 ? 0 : S(0)[0]),
-            "STR$" => BasicValue.FromString(N(0).ToString("G", System.Globalization.CultureInfo.InvariantCulture)),
+            "STR$" => BasicValue.FromString(BasicValue.FromNumber(N(0)).AsString()),
             "VAL" => BasicValue.FromNumber(double.TryParse(S(0), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : 0),
             "POINT" => BasicValue.FromNumber(Screen.Point(ToInt(args.ElementAtOrDefault(0)), ToInt(args.ElementAtOrDefault(1)))),

@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using BraraLor.Core.CodeGen;
+using BraraLor.Core.Parsing;
+
+namespace BraraLor.Core.Tests;
+
+public sealed class CompiledProgramTests
+{
+    internal static async Task<string> CompileAndRunAsync(string source, params string[] arguments)
+    {
+        var folder = Directory.CreateTempSubdirectory("braralor-").FullName;
+        var result = await new ClangAotCompilationService().CompileAsync(new Parser().Parse(source), Path.Combine(folder, "program"));
+        Assert.True(result.Succeeded, result.StandardError);
+        var start = new ProcessStartInfo(result.ExecutablePath) { RedirectStandardOutput = true, WorkingDirectory = folder };
+        arguments.ToList().ForEach(start.ArgumentList.Add);
+        using var process = Process.Start(start)!;
+        var output = await process.StandardOutput.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        Assert.Equal(0, process.ExitCode);
+        return output;
+    }
+
+    [Fact]
+    public async Task CompiledProgramPrintsWhatTheInterpreterPrints()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"braralor-{Guid.NewGuid():N}.txt");
+        var source = $"""
+            10 DIM A(5) : DIM N$(2) : N$(0) = "alpha" : N$(1) = "BETA"
+            20 FOR I = 0 TO 5 : A(I) = I * I : S = S + A(I) : NEXT I : PRINT "SUM"; S, S / 6
+            30 FOR I = 0 TO 1 : GOSUB 500 : NEXT I
+            40 PRINT 1 / 3; 2 ^ 10; 0.1 + 0.2; -7 MOD 3; 5 AND 3; STR$(2 / 3)
+            50 PRINT ABS(-4); INT(-2.5); SGN(-3); SQR(2); ATN(1) * 4; LOG(10); EXP(1); ROUND(-2.5); TRUNC(-2.7)
+            60 PRINT RANDOMSEED(42); RANDOMUINT32; RANDOMRANGE(-100, 100); RANDOMREAL
+            70 READ X, Y$ : RESTORE 910 : READ Z : PRINT X; Y$; Z
+            80 K = 3 : IF K = 3 THEN PRINT "THREE"; K
+            90 IF N$(1) = "beta" THEN PRINT "SAME" : IF "apple" < "BANANA" THEN PRINT "LESS"
+            100 PRINT NOT (K = 3); K <> 3; K >= 3
+            110 OPEN #1, "{path}", "O" : PRINT #1, "LINE ONE" : PRINT #1, "LINE TWO" : CLOSE #1
+            120 OPEN #1, "{path}", "I"
+            130 WHILE NOT EOF(1) : LINE INPUT #1, L$ : PRINT L$ : WEND : PRINT "DONE"
+            140 END
+            500 PRINT I; N$(I) : RETURN
+            900 DATA 1, "TWO"
+            910 DATA 3
+            """;
+        var interpreted = await InterpreterTests.RunAsync(source);
+        Assert.Contains("THREE3\nSAME\nLESS\n0", interpreted);
+        Assert.Equal(interpreted, await CompileAndRunAsync(source));
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task RuntimeFamiliesGiveKnownAnswers()
+    {
+        var output = await CompileAndRunAsync("""
+            10 PRINT ABS(-4); 2 ^ 3; FLOOR(-1.5); CEIL(1.2); LOG10(1000)
+            20 PRINT RANDOMSEED(7); RANDOMUINT32
+            30 PRINT UTF8VALID("caf" + CHR$(195) + CHR$(169)); UTF8VALID(CHR$(200)); " "; FORMATINT64$(-42, B$, 1024); " "; B$
+            40 PRINT FORMATUINT64$(42, C$, 1024); " "; FORMATDOUBLE$(3.14159, 2, D$, 1024); " "; BOOLEAN$(-1); BOOLEAN$(0)
+            50 PRINT PARSEDOUBLE("2.5e3", X); X; PARSEDOUBLE("2.5x", Y); Y
+            60 PRINT DATEFORMAT$(86400, "%Y-%m-%d %H:%M"); DATETIME > 1700000000
+            70 PRINT ARGCOUNT; ARGV$(1); "|"; ARGV$(2); "|"; ARGV$(3); "|"
+            """, "one", "two words");
+        Assert.Equal("""
+            48-223
+            13409023181
+            10 -42 -42
+            42 3.14 TRUEFALSE
+            1250000
+            1970-01-02 00:00-1
+            3one|two words||
+
+            """, output.Replace("\r\n", "\n"));
+    }
+
+    [Fact]
+    public async Task FailedCompileReportsClangsError()
+    {
+        var program = new Parser().Parse("10 PRINT 1\n");
+        var folder = Directory.CreateTempSubdirectory("braralor-").FullName;
+        var failed = await new ClangAotCompilationService().CompileAsync(program, folder);
+        Assert.False(failed.Succeeded);
+        Assert.Contains(folder, failed.StandardError);
+        var missing = await new ClangAotCompilationService("/nonexistent/clang").CompileAsync(program, Path.Combine(folder, "program"));
+        Assert.False(missing.Succeeded);
+        Assert.Contains("/nonexistent/clang", missing.StandardError);
+    }
+}

@@ -19,7 +19,11 @@ public sealed record ClangCompilationResult(
 public sealed class ClangAotCompilationService(string compilerPath = "clang")
 {
     // Libraries that a runtime file needs beyond the C library and libm, by file name.
-    private static readonly Dictionary<string, string[]> RuntimeLibraries = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, string[]> RuntimeLibraries = new(StringComparer.Ordinal)
+    {
+        ["crypto.c"] = ["-lcrypto", "-lz", "-luuid"],
+        ["json.c"] = ["-lcjson"],
+    };
 
     private static readonly Regex RuntimeFunction = new(@"(?m)^static[^;{=(]*?\b(rb_\w+)[ \t]*\(", RegexOptions.CultureInvariant);
 

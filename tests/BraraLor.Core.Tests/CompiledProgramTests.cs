@@ -74,6 +74,31 @@ public sealed class CompiledProgramTests
     }
 
     [Fact]
+    public async Task HashesEncodingsUuidsAndJsonGiveKnownAnswers()
+    {
+        var output = await CompileAndRunAsync(""""
+            10 PRINT SHA1$("abc") : PRINT SHA224$("abc") : PRINT SHA256$("abc") : PRINT LEFT$(SHA384$("abc"), 8); " "; RIGHT$(SHA512$("abc"), 8)
+            20 PRINT BASE64$("hello world"); " "; BASE64DECODE$("aGVsbG8gd29ybGQ="); " ["; BASE64DECODE$("a$=="); "]"
+            30 PRINT HEX$("Hi!"); " "; HEXDECODE$("486921"); CRC32("The quick brown fox jumps over the lazy dog")
+            40 U$ = UUID$ : PRINT LEN(U$); UUIDVALID(U$); UUIDVALID("123e4567-e89b-12d3-a456-42661417400Z")
+            50 PRINT JSONENCODE$("say ""hi"""); JSONWRITE("t.json", "{""items"":[{""n"":""a""},{""n"":""b"",""v"":2.5}]}"); JSONWRITE("u.json", "{oops")
+            60 J$ = JSONLOAD$("t.json") : PRINT JSONGET$(J$, "items[1].n"); JSONGET$(J$, "items[1].v"); "["; JSONGET$(J$, "items[5].n"); "]"; JSONGET$(J$, "items[0]")
+            """");
+        Assert.Equal(""""
+            a9993e364706816aba3e25717850c26c9cd0d89d
+            23097d223405d8228642a477bda255b32aadbce4bda0b3f7e36c9da7
+            ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad
+            cb00753f a54ca49f
+            aGVsbG8gd29ybGQ= hello world []
+            486921 Hi!1095738169
+            3610
+            "say \"hi\""10
+            b2.5[]{"n":"a"}
+
+            """", output);
+    }
+
+    [Fact]
     public async Task FailedCompileReportsClangsError()
     {
         var program = new Parser().Parse("10 PRINT 1\n");

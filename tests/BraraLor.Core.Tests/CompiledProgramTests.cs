@@ -99,6 +99,31 @@ public sealed class CompiledProgramTests
     }
 
     [Fact]
+    public async Task ListsArraysMapsAndHandlesKeepTheirValues()
+    {
+        var output = await CompileAndRunAsync("""
+            10 L = LISTCREATE(0) : PRINT LISTAPPEND(L, 1.5); LISTAPPEND(L, 2); LISTAPPEND(L, 3); LISTSET(L, 1, 20); LISTREMOVE(L, 0); LISTCOUNT(L); LISTGET(L, 0); LISTGET(L, 9)
+            20 PRINT LISTCLEAR(L); LISTCOUNT(L); LISTDESTROY(L); LISTAPPEND(L, 1)
+            30 A = ARRAYCREATE(3) : PRINT ARRAYLENGTH(A); ARRAYSET(A, 2, 7); ARRAYGET(A, 2); ARRAYGET(A, 0); ARRAYSET(A, 3, 1); ARRAYDESTROY(A); ARRAYLENGTH(A)
+            40 M = MAPCREATE(HANDLE_STRING_STRING) : X = MAPSETSS(M, "a", "x") + MAPSETSS(M, "a", "y") + MAPSETSI(M, "n", 42) + MAPSETIS(M, 7, "s") + MAPSETII(M, 8, 64)
+            50 PRINT MAPCOUNT(M); MAPGETSS$(M, "a"); MAPGETSI(M, "n"); MAPGETIS$(M, 7); MAPGETII(M, 8); MAPHASSTRING(M, "a"); MAPHASINTEGER(M, 9)
+            60 PRINT MAPDELETESTRING(M, "a"); MAPDELETEINTEGER(M, 7); MAPDELETEINTEGER(M, 7); MAPCOUNT(M); MAPCLEAR(M); MAPCOUNT(M); MAPDESTROY(M)
+            70 H = HANDLE_CREATE(HANDLE_INTEGER_INTEGER) : PRINT HANDLE_SET_II(H, 1, 10); HANDLE_GET_II(H, 1); HANDLE_SET_SS(H, "k", "v"); HANDLE_GET_SS$(H, "k"); HANDLE_COUNT(H)
+            80 PRINT HANDLE_DESTROY(H); HANDLE_COUNT(H); HANDLE_GET_II(H, 1); LISTGET(99, 0); MAPGETSS$(H, "k"); "|"
+            """);
+        Assert.Equal("""
+            123112200
+            1010
+            3170010
+            4y42s6410
+            1102101
+            1101v2
+            1000|
+
+            """, output);
+    }
+
+    [Fact]
     public async Task FailedCompileReportsClangsError()
     {
         var program = new Parser().Parse("10 PRINT 1\n");

@@ -23,6 +23,7 @@ public sealed class ClangAotCompilationService(string compilerPath = "clang")
     {
         ["crypto.c"] = ["-lcrypto", "-lz", "-luuid"],
         ["json.c"] = ["-lcjson"],
+        ["statistics.c"] = ["-lgsl", "-lgslcblas"],
     };
 
     private static readonly Regex RuntimeFunction = new(@"(?m)^static[^;{=(]*?\b(rb_\w+)[ \t]*\(", RegexOptions.CultureInvariant);

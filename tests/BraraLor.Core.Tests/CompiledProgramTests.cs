@@ -124,6 +124,27 @@ public sealed class CompiledProgramTests
     }
 
     [Fact]
+    public async Task StatisticsAgreeWithSciPy()
+    {
+        var output = await CompileAndRunAsync("""
+            10 X = STAT_DATA_CREATE() : Y = STAT_DATA_CREATE() : EM = STAT_DATA_CREATE()
+            20 FOR I = 1 TO 10 : READ A, B : Z = STAT_DATA_ADD(X, A) + STAT_DATA_ADD(Y, B) : NEXT I
+            30 PRINT STAT_MEAN(X) : PRINT STAT_MEDIAN(Y) : PRINT STAT_VARIANCE(Y, 1) : PRINT STAT_STD_DEV(Y, 0) : PRINT STAT_QUANTILE(X, 0.3) : PRINT STAT_KURTOSIS(X)
+            40 PRINT STAT_LINEAR_REGRESSION(X, Y) : PRINT STAT_REGRESSION_SLOPE() : PRINT STAT_REGRESSION_R_SQUARED()
+            50 PRINT STAT_POLY_FIT(X, Y, 2) : PRINT STAT_POLY_COEFFICIENT(2) : PRINT STAT_CURVE_FIT("LOGARITHMIC", X, Y, 2) : PRINT STAT_CURVE_PARAMETER(1)
+            60 PRINT STAT_T_TEST(X, Y) : PRINT STAT_T_TEST_P_VALUE() : PRINT STAT_CDF(STAT_NORMAL, 0.5, 2) : PRINT STAT_PPF(STAT_NORMAL, 0.975, 1)
+            70 PRINT STAT_MEAN(EM) : PRINT STAT_DATA_COUNT(STAT_MOVING_AVERAGE(EM, 3))
+            90 DATA 1, 2.1, 2, 3.9, 3, 6.2, 4, 7.8, 5, 10.1, 6, 12.2, 7, 13.8, 8, 16.1, 9, 18.3, 10, 19.9
+            """);
+        double[] scipy = [5.5, 11.15, 36.83155555555555, 5.7574647198224325, 3.7, -1.2242424242424244,
+            1, 2.0036363636363634, 0.999146537718535, 1, 3.7878787878794167e-04, 1, 7.868842781475771,
+            -2.583088234056431, 0.01875385482060658, 0.5987063256829237, 1.959963984540054, 0, 0];
+        var values = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => double.Parse(line, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(scipy.Length, values.Length);
+        for (var i = 0; i < scipy.Length; i++) Assert.True(Math.Abs(scipy[i] - values[i]) < 1e-9, $"value {i}: {values[i]} against {scipy[i]}");
+    }
+
+    [Fact]
     public async Task FailedCompileReportsClangsError()
     {
         var program = new Parser().Parse("10 PRINT 1\n");

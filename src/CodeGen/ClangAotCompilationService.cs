@@ -18,12 +18,14 @@ public sealed record ClangCompilationResult(
 /// <param name="compilerPath">The clang to run.</param>
 public sealed class ClangAotCompilationService(string compilerPath = "clang")
 {
-    // Libraries that a runtime file needs beyond the C library and libm, by file name.
-    private static readonly Dictionary<string, string[]> RuntimeLibraries = new(StringComparer.Ordinal)
+    // Compiler and linker flags that a runtime file needs beyond the C library and libm, by file name.
+    private static readonly Dictionary<string, string[]> RuntimeFlags = new(StringComparer.Ordinal)
     {
+        ["archive.c"] = ["-lz"],
         ["crypto.c"] = ["-lcrypto", "-lz", "-luuid"],
         ["json.c"] = ["-lcjson"],
         ["statistics.c"] = ["-lgsl", "-lgslcblas"],
+        ["xml.c"] = ["-I/usr/include/libxml2", "-lxslt", "-lxml2"],
     };
 
     private static readonly Regex RuntimeFunction = new(@"(?m)^static[^;{=(]*?\b(rb_\w+)[ \t]*\(", RegexOptions.CultureInvariant);
@@ -45,7 +47,7 @@ public sealed class ClangAotCompilationService(string compilerPath = "clang")
         var start = new ProcessStartInfo(compilerPath) { RedirectStandardOutput = true, RedirectStandardError = true };
         List<string> arguments = ["-std=c11", "-O2", sourcePath, "-o", outputPath, "-lm"];
         if (program.UsesGraphics) arguments.Add("-lSDL2");
-        arguments.AddRange(files.SelectMany(file => RuntimeLibraries.GetValueOrDefault(file.Name, [])).Distinct());
+        arguments.AddRange(files.SelectMany(file => RuntimeFlags.GetValueOrDefault(file.Name, [])).Distinct());
         arguments.ForEach(start.ArgumentList.Add);
         try
         {

@@ -6,13 +6,13 @@ namespace BraraLor.Core.Tests;
 
 public sealed class CompiledProgramTests
 {
-    internal static async Task<string> CompileAndRunAsync(string source, params string[] arguments)
+    internal static async Task<string> CompileAndRunAsync(string source, string[]? arguments = null, string? workingDirectory = null)
     {
-        var folder = Directory.CreateTempSubdirectory("braralor-").FullName;
+        var folder = workingDirectory ?? Directory.CreateTempSubdirectory("braralor-").FullName;
         var result = await new ClangAotCompilationService().CompileAsync(new Parser().Parse(source), Path.Combine(folder, "program"));
         Assert.True(result.Succeeded, result.StandardError);
         var start = new ProcessStartInfo(result.ExecutablePath) { RedirectStandardOutput = true, WorkingDirectory = folder };
-        arguments.ToList().ForEach(start.ArgumentList.Add);
+        arguments?.ToList().ForEach(start.ArgumentList.Add);
         using var process = Process.Start(start)!;
         var output = await process.StandardOutput.ReadToEndAsync();
         await process.WaitForExitAsync();
@@ -60,7 +60,7 @@ public sealed class CompiledProgramTests
             50 PRINT PARSEDOUBLE("2.5e3", X); X; PARSEDOUBLE("2.5x", Y); Y
             60 PRINT DATEFORMAT$(86400, "%Y-%m-%d %H:%M"); DATETIME > 1700000000
             70 PRINT ARGCOUNT; ARGV$(1); "|"; ARGV$(2); "|"; ARGV$(3); "|"
-            """, "one", "two words");
+            """, ["one", "two words"]);
         Assert.Equal("""
             48-223
             13409023181
@@ -142,6 +142,57 @@ public sealed class CompiledProgramTests
         var values = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => double.Parse(line, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         Assert.Equal(scipy.Length, values.Length);
         for (var i = 0; i < scipy.Length; i++) Assert.True(Math.Abs(scipy[i] - values[i]) < 1e-9, $"value {i}: {values[i]} against {scipy[i]}");
+    }
+
+    [Fact]
+    public async Task DiskSearchZipAndDeflateWorkOnRealFiles()
+    {
+        var folder = Directory.CreateTempSubdirectory("braralor-files-").FullName;
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "hello");
+        File.WriteAllText(Path.Combine(folder, ".hidden.txt"), "x");
+        File.WriteAllText(Path.Combine(folder, "b.dat"), "1234567890");
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        var output = await CompileAndRunAsync($"""
+            10 H = DISKFINDFIRST("{folder}", "*.txt", DISK_ATTRIBUTE_FILE) : PRINT DISKFINDNAME$(H); DISKFINDSIZE(H); DISKFINDATTRIBUTES(H); DISKFINDNEXT(H); DISKFINDCLOSE(H)
+            20 H = DISKFINDFIRST("{folder}", "*", DISK_ATTRIBUTE_DIRECTORY) : PRINT DISKFINDNAME$(H); DISKFINDATTRIBUTES(H); DISKFINDNEXT(H)
+            30 H = DISKFINDFIRST("{folder}", "*.txt", DISK_ATTRIBUTE_FILE + DISK_ATTRIBUTE_HIDDEN) : N = 0 : WHILE H > 0 : N = N + 1 : IF DISKFINDNEXT(H) = 0 THEN H = 0
+            40 WEND : PRINT N; DISKFINDFIRST("{folder}", "*.none", 0)
+            50 PRINT ZIPCREATE("{folder}/t.zip"); ZIPADDFILE("{folder}/b.dat", "b.dat"); ZIPADDTEXT("d/n.txt", "note"); ZIPCLOSE(); ZIPCLOSE()
+            60 PRINT DEFLATECOMPRESSFILE("{folder}/b.dat", "{folder}/b.z"); DEFLATEDECOMPRESSFILE("{folder}/b.z", "{folder}/b.out"); DEFLATEDECOMPRESSFILE("{folder}/a.txt", "{folder}/a.out")
+            70 PRINT SYSINFOOS$; " "; SYSINFOHOSTNAME$; SYSINFODISKCOUNT > 0; SYSINFODISKTOTALBYTES(0) > 0; SYSINFONETWORKCOUNT > 0; SYSINFOTOTALMEMORY > 0
+            """);
+        Assert.Equal($"a.txt5801\nsub10\n20\n11110\n110\nLinux {Environment.MachineName}-1-1-1-1\n", output);
+        using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(folder, "t.zip")))
+            Assert.Equal(["b.dat:1234567890", "d/n.txt:note"], zip.Entries.Select(entry => entry.FullName + ":" + new StreamReader(entry.Open()).ReadToEnd()));
+        Assert.Equal("1234567890", File.ReadAllText(Path.Combine(folder, "b.out")));
+        using var zlib = new System.IO.Compression.ZLibStream(File.OpenRead(Path.Combine(folder, "b.z")), System.IO.Compression.CompressionMode.Decompress);
+        Assert.Equal("1234567890", new StreamReader(zlib).ReadToEnd());
+    }
+
+    [Fact]
+    public async Task XmlIsCheckedTransformedAndQueried()
+    {
+        var folder = Directory.CreateTempSubdirectory("braralor-xml-").FullName;
+        File.WriteAllText(Path.Combine(folder, "good.xml"), "<books><book id=\"1\"><title>C</title><price>10</price></book><book id=\"2\"><title>BASIC</title><price>7.5</price></book></books>");
+        File.WriteAllText(Path.Combine(folder, "invalid.xml"), "<books><book id=\"x\"><title>C</title><price>cheap</price></book></books>");
+        File.WriteAllText(Path.Combine(folder, "bad.xml"), "<books><book>");
+        File.WriteAllText(Path.Combine(folder, "schema.xsd"), """
+            <xs:schema xmlns:xs="http://www.w3.org/2001/XMLSchema"><xs:element name="books"><xs:complexType><xs:sequence>
+            <xs:element name="book" maxOccurs="unbounded"><xs:complexType><xs:sequence><xs:element name="title" type="xs:string"/>
+            <xs:element name="price" type="xs:decimal"/></xs:sequence><xs:attribute name="id" type="xs:integer"/></xs:complexType></xs:element>
+            </xs:sequence></xs:complexType></xs:element></xs:schema>
+            """);
+        File.WriteAllText(Path.Combine(folder, "style.xsl"), """
+            <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform"><xsl:output method="text"/>
+            <xsl:template match="/"><xsl:for-each select="books/book"><xsl:value-of select="title"/>=<xsl:value-of select="price"/>;</xsl:for-each></xsl:template></xsl:stylesheet>
+            """);
+        var output = await CompileAndRunAsync("""
+            10 PRINT XMLVALID("good.xml"); XMLVALID("bad.xml"); XMLXSDVALID("good.xml", "schema.xsd"); XMLXSDVALID("invalid.xml", "schema.xsd")
+            20 PRINT XMLXSLT("good.xml", "style.xsl", "out.txt"); XMLXSLT("bad.xml", "style.xsl", "bad.txt")
+            30 PRINT XMLXPATH$("good.xml", "/books/book[2]/title"); XMLXPATH$("good.xml", "count(//book)"); XMLXPATH$("good.xml", "//book[1]/@id"); "["; XMLXPATH$("good.xml", "//none"); "]"
+            """, workingDirectory: folder);
+        Assert.Equal("1010\n10\nBASIC21[]\n", output);
+        Assert.Equal("C=10;BASIC=7.5;", File.ReadAllText(Path.Combine(folder, "out.txt")));
     }
 
     [Fact]

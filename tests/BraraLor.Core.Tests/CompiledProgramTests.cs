@@ -9,7 +9,7 @@ public sealed class CompiledProgramTests
     internal static async Task<string> CompileAndRunAsync(string source, string[]? arguments = null, string? workingDirectory = null)
     {
         var folder = workingDirectory ?? Directory.CreateTempSubdirectory("braralor-").FullName;
-        var result = await new ClangAotCompilationService().CompileAsync(new Parser().Parse(source), Path.Combine(folder, "program"));
+        var result = await new ClangAotCompilationService().CompileAsync(new Parser().Parse(source), Path.Combine(folder, $"program{Guid.NewGuid():N}"));
         Assert.True(result.Succeeded, result.StandardError);
         var start = new ProcessStartInfo(result.ExecutablePath) { RedirectStandardOutput = true, WorkingDirectory = folder };
         arguments?.ToList().ForEach(start.ArgumentList.Add);
@@ -193,6 +193,53 @@ public sealed class CompiledProgramTests
             """, workingDirectory: folder);
         Assert.Equal("1010\n10\nBASIC21[]\n", output);
         Assert.Equal("C=10;BASIC=7.5;", File.ReadAllText(Path.Combine(folder, "out.txt")));
+    }
+
+    private static int FreePort(System.Net.Sockets.SocketType type)
+    {
+        using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, type, System.Net.Sockets.ProtocolType.Unspecified);
+        socket.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        return ((System.Net.IPEndPoint)socket.LocalEndPoint!).Port;
+    }
+
+    [Fact]
+    public async Task CompiledProgramsTalkOverLoopback()
+    {
+        var (port, udp, closed) = (FreePort(System.Net.Sockets.SocketType.Stream), FreePort(System.Net.Sockets.SocketType.Dgram), FreePort(System.Net.Sockets.SocketType.Stream));
+        var server = CompileAndRunAsync($"""
+            10 H = NETLISTEN({port}) : X = NETTIMEOUT(H, 100) + NETEVENTWATCH(H) + NETEVENTBIND(NETWORK_EVENT_DATA, 200) + NETEVENTBIND(NETWORK_EVENT_DISCONNECTED, 300)
+            20 X = NETEVENTBIND(NETWORK_EVENT_CONNECTED, 100) : WHILE DONE = 0 AND N < 100 : N = N + 1 : GOSUB NETEVENTPOLL(H) : WEND : END
+            100 PRINT "CONNECTED"; NETEVENTCURRENTCODE() : RETURN
+            200 PRINT "DATA "; NETEVENTTEXT$ : X = NETWRITE(NETEVENTCLIENT, "ECHO " + NETEVENTTEXT$) : RETURN
+            300 PRINT "DISCONNECTED" : X = NETCLOSE(NETEVENTCLIENT) : DONE = 1 : RETURN
+            """);
+        var client = await CompileAndRunAsync($"""
+            10 WHILE C = 0 AND T < 100 : C = NETOPEN("localhost", {port}, NETWORK_TCP) : T = T + 1 : PAUSE 20 : WEND
+            20 X = NETTIMEOUT(C, 5000) : PRINT NETWRITE(C, "HELLO"); NETERROR(); " "; NETREAD$(C, 100) : X = NETCLOSE(C)
+            30 U = NETOPEN("", {udp}, NETWORK_UDP) : V = NETOPEN("localhost", {udp}, NETWORK_UDP) : X = NETTIMEOUT(U, 5000)
+            40 PRINT NETWRITE(V, "DATAGRAM"); " "; NETREAD$(U, 100) : PRINT NETOPEN("localhost", {closed}, NETWORK_TCP); NETERROR() <> 0
+            """);
+        Assert.Equal("50 ECHO HELLO\n8 DATAGRAM\n0-1\n", client);
+        Assert.Equal("CONNECTED1\nDATA HELLO\nDISCONNECTED\n", await server.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public async Task SerialExchangeOverPseudoTerminals()
+    {
+        var folder = Directory.CreateTempSubdirectory("braralor-serial-").FullName;
+        using var socat = Process.Start("socat", [$"pty,raw,echo=0,link={folder}/a", $"pty,raw,echo=0,link={folder}/b"]);
+        try
+        {
+            for (var i = 0; i < 100 && !(File.Exists($"{folder}/a") && File.Exists($"{folder}/b")); i++) await Task.Delay(50);
+            var output = await CompileAndRunAsync($"""
+                10 A = SERIALOPEN("{folder}/a", SERIAL_DEFAULT_BAUD) : B = SERIALOPEN("{folder}/b", 9600) : PRINT A; B; SERIALERROR()
+                20 PRINT SERIALWRITE(A, "PING"); " "; SERIALREAD$(B, 100, 2000)
+                30 X = SERIALTIMEOUT(A, 2000) : PRINT SERIALWRITE(B, "PONG"); " "; SERIALREAD$(A, 100, 0); "|"; SERIALREAD$(A, 10, 50); "|"
+                40 PRINT SERIALCLOSE(A); SERIALCLOSE(B); SERIALCLOSE(B); SERIALOPEN("{folder}/none", 9600); SERIALERROR() <> 0
+                """);
+            Assert.Equal("120\n4 PING\n4 PONG||\n1100-1\n", output);
+        }
+        finally { socat.Kill(); }
     }
 
     [Fact]

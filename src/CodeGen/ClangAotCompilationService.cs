@@ -23,6 +23,7 @@ public sealed class ClangAotCompilationService(string compilerPath = "clang")
     {
         ["archive.c"] = ["-lz"],
         ["crypto.c"] = ["-lcrypto", "-lz", "-luuid"],
+        ["graphics.c"] = ["-lSDL2", "-lz"],
         ["json.c"] = ["-lcjson"],
         ["statistics.c"] = ["-lgsl", "-lgslcblas"],
         ["xml.c"] = ["-I/usr/include/libxml2", "-lxslt", "-lxml2"],

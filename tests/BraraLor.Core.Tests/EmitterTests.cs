@@ -29,6 +29,16 @@ public sealed class EmitterTests
         Assert.StartsWith("#include", c);
     }
 
+    [Theory]
+    [InlineData("10 NEXT I\n", "NEXT has no matching FOR")]
+    [InlineData("10 WHILE 1\n20 PRINT 1\n", "WHILE has no matching WEND")]
+    [InlineData("10 PRINT STAT_MEAN(1, 2)\n", "expects 1 argument")]
+    public void EmitRefusesProgramsItCannotTranslate(string source, string message)
+    {
+        var error = Assert.ThrowsAny<Exception>(() => new SingleFileCEmitter().Emit(new Parser().Parse(source)));
+        Assert.Contains(message, error.Message);
+    }
+
     [Fact]
     public void OptimizerCallsGroupPruneAndDeduplicate()
     {

@@ -31,6 +31,8 @@ public sealed class InterpreterTests
         var error = Assert.Throws<BasicSyntaxException>(() => new Parser().Parse("10 PRINT 1\n20 LET = 5\n"));
         Assert.Equal((2, 8), (error.Line, error.Column));
         Assert.Throws<BasicSyntaxException>(() => new Parser().Parse("10 GOTO 99\n"));
+        var lexError = Assert.Throws<BraraLor.Core.Lexing.BasicLexException>(() => new Parser().Parse("10 PRINT 1\n20 PRINT &B102\n"));
+        Assert.Equal((2, 10), (lexError.Line, lexError.Column));
     }
 
     [Fact]
@@ -134,6 +136,21 @@ public sealed class InterpreterTests
         Assert.Equal(BasicExecutionState.Faulted, interpreter.State);
         error = await Assert.ThrowsAsync<BasicRuntimeException>(() => RunAsync("10 RETURN\n"));
         Assert.Equal(1, error.SourceLine);
+    }
+
+    [Theory]
+    [InlineData("10 PRINT 1\n20 READ A\n", 2, "READ exhausted")]
+    [InlineData("10 FOR I = 1 TO 2 STEP 0\n20 NEXT I\n", 1, "STEP cannot be zero")]
+    [InlineData("10 NEXT I\n", 1, "NEXT without")]
+    [InlineData("10 DIM A(2)\n20 A(3) = 1\n", 2, "outside 0..2")]
+    [InlineData("10 B(1) = 1\n", 1, "DIM")]
+    [InlineData("10 GOSUB 10\n", 1, "256")]
+    [InlineData("10 OPEN #1, \"/nonexistent/x\", \"I\"\n", 1, "")]
+    public async Task RuntimeErrorsNameTheirLine(string source, int line, string message)
+    {
+        var error = await Assert.ThrowsAsync<BasicRuntimeException>(() => RunAsync(source));
+        Assert.Equal(line, error.SourceLine);
+        Assert.Contains(message, error.Message);
     }
 
     [Fact]

@@ -506,17 +506,17 @@ public sealed partial class SingleFileCEmitter
             "MOD" => $"fmod((double)({left}), (double)({right}))",
             "AND" => $"((long long)({left}) & (long long)({right}))",
             "OR" => $"((long long)({left}) | (long long)({right}))",
-            "=" or "<>" or "<" or ">" or "<=" or ">=" => Comparison(binary, operation == "=" ? "==" : operation == "<>" ? "!=" : operation),
+            "=" or "<>" or "<" or ">" or "<=" or ">=" => Comparison(binary, left, right, operation == "=" ? "==" : operation == "<>" ? "!=" : operation),
             "^" => $"rb_math_power((double)({left}), (double)({right}))",
             _ => $"(({left}) {operation} ({right}))",
         };
     }
 
     // Comparisons give -1 for true like the interpreter; strings compare ignoring case.
-    private string Comparison(BinaryExpression binary, string operation)
+    private string Comparison(BinaryExpression binary, string left, string right, string operation)
         => IsStringExpression(binary.Left) && IsStringExpression(binary.Right)
-            ? $"(__compare({Expression(binary.Left)}, {Expression(binary.Right)}) {operation} 0 ? -1.0 : 0.0)"
-            : $"(({Expression(binary.Left)}) {operation} ({Expression(binary.Right)}) ? -1.0 : 0.0)";
+            ? $"(__compare({left}, {right}) {operation} 0 ? -1.0 : 0.0)"
+            : $"(({left}) {operation} ({right}) ? -1.0 : 0.0)";
 
     private string Call(CallExpression call)
     {

@@ -54,7 +54,7 @@ public sealed class CompiledProgramTests
     {
         var output = await CompileAndRunAsync("""
             10 PRINT ABS(-4); 2 ^ 3; FLOOR(-1.5); CEIL(1.2); LOG10(1000)
-            20 PRINT RANDOMSEED(7); RANDOMUINT32
+            20 PRINT RANDOMSEED(7); RANDOMUINT32; RANDOMSEED(-1); RANDOMUINT32
             30 PRINT UTF8VALID("caf" + CHR$(195) + CHR$(169)); UTF8VALID(CHR$(200)); " "; FORMATINT64$(-42, B$, 1024); " "; B$
             40 PRINT FORMATUINT64$(42, C$, 1024); " "; FORMATDOUBLE$(3.14159, 2, D$, 1024); " "; BOOLEAN$(-1); BOOLEAN$(0)
             50 PRINT PARSEDOUBLE("2.5e3", X); X; PARSEDOUBLE("2.5x", Y); Y
@@ -63,7 +63,7 @@ public sealed class CompiledProgramTests
             """, ["one", "two words"]);
         Assert.Equal("""
             48-223
-            13409023181
+            1340902318113933164268
             10 -42 -42
             42 3.14 TRUEFALSE
             1250000
@@ -134,11 +134,12 @@ public sealed class CompiledProgramTests
             50 PRINT STAT_POLY_FIT(X, Y, 2) : PRINT STAT_POLY_COEFFICIENT(2) : PRINT STAT_CURVE_FIT("LOGARITHMIC", X, Y, 2) : PRINT STAT_CURVE_PARAMETER(1)
             60 PRINT STAT_T_TEST(X, Y) : PRINT STAT_T_TEST_P_VALUE() : PRINT STAT_CDF(STAT_NORMAL, 0.5, 2) : PRINT STAT_PPF(STAT_NORMAL, 0.975, 1)
             70 PRINT STAT_MEAN(EM) : PRINT STAT_DATA_COUNT(STAT_MOVING_AVERAGE(EM, 3))
+            80 W = STAT_DATA_CREATE() : Z = STAT_DATA_ADD(W, 1) : PRINT STAT_T_TEST(W, X) : PRINT STAT_T_TEST_P_VALUE()
             90 DATA 1, 2.1, 2, 3.9, 3, 6.2, 4, 7.8, 5, 10.1, 6, 12.2, 7, 13.8, 8, 16.1, 9, 18.3, 10, 19.9
             """);
         double[] scipy = [5.5, 11.15, 36.83155555555555, 5.7574647198224325, 3.7, -1.2242424242424244,
             1, 2.0036363636363634, 0.999146537718535, 1, 3.7878787878794167e-04, 1, 7.868842781475771,
-            -2.583088234056431, 0.01875385482060658, 0.5987063256829237, 1.959963984540054, 0, 0];
+            -2.583088234056431, 0.01875385482060658, 0.5987063256829237, 1.959963984540054, 0, 0, -1.4171324789199904, 0.19011811321303274];
         var values = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => double.Parse(line, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         Assert.Equal(scipy.Length, values.Length);
         for (var i = 0; i < scipy.Length; i++) Assert.True(Math.Abs(scipy[i] - values[i]) < 1e-9, $"value {i}: {values[i]} against {scipy[i]}");
@@ -164,6 +165,7 @@ public sealed class CompiledProgramTests
         Assert.Equal($"a.txt5801\nsub10\n20\n11110\n110\nLinux {Environment.MachineName}-1-1-1-1\n", output);
         using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(folder, "t.zip")))
             Assert.Equal(["b.dat:1234567890", "d/n.txt:note"], zip.Entries.Select(entry => entry.FullName + ":" + new StreamReader(entry.Open()).ReadToEnd()));
+        Assert.Equal(0x0800, BitConverter.ToUInt16(File.ReadAllBytes(Path.Combine(folder, "t.zip")), 6));
         Assert.Equal("1234567890", File.ReadAllText(Path.Combine(folder, "b.out")));
         using var zlib = new System.IO.Compression.ZLibStream(File.OpenRead(Path.Combine(folder, "b.z")), System.IO.Compression.CompressionMode.Decompress);
         Assert.Equal("1234567890", new StreamReader(zlib).ReadToEnd());

@@ -591,7 +591,7 @@ public sealed partial class SingleFileCEmitter
             "ROUND" => "rb_math_round(" + Arg(0) + ")",
             "TRUNC" => "rb_math_trunc(" + Arg(0) + ")",
             "RND" => "__rnd()",
-            "RANDOMSEED" => "rb_random_seed((uint64_t)(" + Arg(0) + "))",
+            "RANDOMSEED" => "rb_random_seed((uint64_t)(int64_t)(" + Arg(0) + "))",
             "RANDOMUINT32" => "(double)rb_random_u32()",
             "RANDOMRANGE" => $"rb_random_range((int32_t)({Arg(0)}), (int32_t)({Arg(1)}))",
             "RANDOMREAL" => "rb_random_real()",

@@ -82,7 +82,8 @@ public sealed class GraphicsRuntimeTests
                 300 PRINT "CLICK"; EVENTCURRENTMOUSEX(); EVENTCURRENTMOUSEY(); EVENTCURRENTMOUSEBUTTONS() = MOUSE_BUTTON_LEFT : RETURN
                 """), Path.Combine(folder, "events"));
             Assert.True(result.Succeeded, result.StandardError);
-            var start = new ProcessStartInfo(result.ExecutablePath) { RedirectStandardOutput = true, Environment = { ["DISPLAY"] = display } };
+            // SDL drops a click read within 10 ms of focus-in unless click-through is set; a slow start queues them together.
+            var start = new ProcessStartInfo(result.ExecutablePath) { RedirectStandardOutput = true, Environment = { ["DISPLAY"] = display, ["SDL_MOUSE_FOCUS_CLICKTHROUGH"] = "1" } };
             using var program = Process.Start(start)!;
             var output = program.StandardOutput.ReadToEndAsync();
             async Task XdotoolAsync(params string[] arguments)

@@ -43,4 +43,8 @@ catch (BasicRuntimeException error)
 {
     Console.Error.WriteLine($"Runtime error at line {error.SourceLine}: {error.Message}");
 }
+catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+{
+    Console.Error.WriteLine(error.Message);
+}
 return 1;

@@ -69,5 +69,8 @@ public sealed class EmitterTests
         var minimized = CSourceOptimizer.Minimize("#include <stdio.h>\n#include <math.h>\nstatic int dead(void) { return 1; }\nint main(void) { puts(\"x\"); return 0; }\n");
         Assert.DoesNotContain("dead", minimized);
         Assert.DoesNotContain("math.h", minimized);
+
+        var tabled = CSourceOptimizer.Minimize("/*\nstatic int fake(void) {\n*/\nstatic int helper(void) { return 7; }\nstatic int (*const table[])(void) = { helper };\nint main(void) { return table[0](); }\n");
+        Assert.Contains("static int helper(void) { return 7; }", tabled);
     }
 }

@@ -33,6 +33,7 @@ public sealed class InterpreterTests
         Assert.Throws<BasicSyntaxException>(() => new Parser().Parse("10 GOTO 99\n"));
         var lexError = Assert.Throws<BraraLor.Core.Lexing.BasicLexException>(() => new Parser().Parse("10 PRINT 1\n20 PRINT &B102\n"));
         Assert.Equal((2, 10), (lexError.Line, lexError.Column));
+        Assert.Equal([10, 20], new Parser().Parse("10 #1, \"A\"\n20").Lines.Select(line => line.Number!.Value));
     }
 
     [Fact]
@@ -102,6 +103,8 @@ public sealed class InterpreterTests
         Assert.Equal(6, screen.Point(45, 45));
         Assert.Equal((5, 0), (screen.Point(110, 100), screen.Point(100, 100)));
         Assert.Equal((15, 0), (screen.Point(3 * 8 + 4, 2 * 8), screen.Point(3 * 8, 2 * 8)));
+        screen.ResetPalette();
+        Assert.Equal((4, 31, 23), (screen.Point(10, 10), screen.LastX, screen.LastY));
     }
 
     [Fact]
@@ -125,6 +128,15 @@ public sealed class InterpreterTests
         Assert.Equal(2, interpreter.Variables["A"].AsNumber());
         interpreter.Stop();
         Assert.Equal(BasicExecutionState.Stopped, interpreter.State);
+
+        var looping = new BasicInterpreter(new Parser().Parse("10 GOTO 10\n"));
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        looping.OnLineExecuting += _ => { started.TrySetResult(); Thread.Sleep(20); };
+        var run = Task.Run(() => looping.RunAsync());
+        await started.Task;
+        await looping.DisposeAsync();
+        await run;
+        Assert.Equal(BasicExecutionState.Stopped, looping.State);
     }
 
     [Fact]

@@ -169,7 +169,9 @@ public static class Lexer
             var text = _source[start.._current].ToString();
             var binary = marker is 'B' or 'b';
             if (binary && text.Any(ch => ch is not ('0' or '1'))) throw new BasicLexException("Binary literals may contain only 0 and 1", _line, _startColumn);
-            var value = Convert.ToInt64(text, binary ? 2 : 16);
+            long value;
+            try { value = Convert.ToInt64(text, binary ? 2 : 16); }
+            catch (OverflowException) { throw new BasicLexException($"Radix literal '{text}' is too large", _line, _startColumn); }
             Add(TokenKind.Number, _source[_start.._current].ToString(), value);
         }
 

@@ -93,6 +93,17 @@ public static class CSourceOptimizer
 
         var reachable = new HashSet<string>(StringComparer.Ordinal);
         var pending = new Stack<string>();
+        var outsideFunctions = masked.ToCharArray();
+        foreach (var function in functions.Values)
+        {
+            Array.Fill(outsideFunctions, ' ', function.Start, function.End - function.Start);
+        }
+
+        foreach (var referencedName in FindFunctionReferences(new string(outsideFunctions), functions.Keys))
+        {
+            pending.Push(referencedName);
+        }
+
         foreach (var rootName in rootNames)
         {
             if (functions.ContainsKey(rootName))
@@ -106,7 +117,7 @@ public static class CSourceOptimizer
                 continue;
             }
 
-            var mainMatch = MainPattern.Match(source);
+            var mainMatch = MainPattern.Match(masked);
             if (!mainMatch.Success)
             {
                 continue;
@@ -162,7 +173,7 @@ public static class CSourceOptimizer
     private static Dictionary<string, Function> FindFunctions(string source, string maskedSource)
     {
         var functions = new Dictionary<string, Function>(StringComparer.Ordinal);
-        foreach (Match match in FunctionPattern.Matches(source))
+        foreach (Match match in FunctionPattern.Matches(maskedSource))
         {
             var openingBrace = match.Index + match.Length - 1;
             var closingBrace = FindMatchingBrace(maskedSource, openingBrace);

@@ -462,6 +462,7 @@ public sealed class BasicInterpreter : IAsyncDisposable
         if (!_whileToWend.TryGetValue(instructionIndex, out var wendIndex)) throw RuntimeError("WHILE has no matching WEND", statement);
         if (!Evaluate(statement.Condition).IsTrue)
         {
+            if (_whileStack.Count > 0 && _whileStack.Peek() == instructionIndex) _whileStack.Pop();
             _programCounter = wendIndex + 1;
             _instructionTransferred = true;
             return;
@@ -803,6 +804,7 @@ public sealed class BasicInterpreter : IAsyncDisposable
         if (_disposed) return;
         _disposed = true;
         Stop();
+        await _executionLock.WaitAsync().ConfigureAwait(false);
         for (var channel = 1; channel <= 16; channel++)
             await CloseChannelAsync(channel, CancellationToken.None).ConfigureAwait(false);
         _runCancellation?.Dispose();

@@ -80,7 +80,6 @@ public sealed class VirtualScreen8Bit
             var value = (byte)(8 + gray * 10);
             _palette[232 + gray] = Argb(value, value, value);
         }
-        Cls();
     }
 
     public void SetPalette(int index, int red, int green, int blue)

@@ -32,7 +32,7 @@ public sealed class Parser
             }
 
             var lineToken = Current;
-            var lineNumberIsDeclared = Check(TokenKind.Number) && PeekNext().Kind is TokenKind.Identifier or TokenKind.Keyword or TokenKind.NewLine or TokenKind.Colon;
+            var lineNumberIsDeclared = Check(TokenKind.Number) && PeekNext().Kind is TokenKind.Identifier or TokenKind.Keyword or TokenKind.NewLine or TokenKind.Colon or TokenKind.Hash or TokenKind.EndOfFile;
             int? number = null;
             if (lineNumberIsDeclared)
             {
@@ -218,7 +218,9 @@ public sealed class Parser
         BasicStatement? elseStatement = null;
         if (MatchKeyword("ELSE"))
         {
-            elseStatement = ParseStatement();
+            elseStatement = Check(TokenKind.Number)
+                ? new GotoStatement(ParseLineTarget(), line)
+                : ParseStatement();
         }
         return new IfStatement(condition, thenStatement, elseStatement, line);
     }
